@@ -90,31 +90,16 @@ public class JellyAnnounceController : ControllerBase
     [Authorize(Policy = "RequiresElevation")]
     public IActionResult GetUsers()
     {
-        // Ids are sent as Guid strings; CreateNotification stores whatever strings the picker
-        // returns, and pending lookups compare them exactly.
-        var users = _userManager.Users
-            .Select(u => new { id = u.Id.ToString(), name = u.Username })
+        // Ids are sent in "N" form, as the Jellyfin-UserId claim carries them; CreateNotification
+        // stores whatever strings the picker returns, and pending lookups compare them exactly.
+        var users = _userManager.GetUsers()
+            .Select(u => new { id = u.Id.ToString("N"), name = u.Username })
             .OrderBy(u => u.name)
             .ToList();
         return Ok(users);
     }
 
     // ── Client endpoints ──────────────────────────────────────────────────────
-
-    /// <summary>
-    /// Returns active notifications targeted at the current user
-    /// that they have not yet dismissed.
-    /// </summary>
-    [HttpGet("Notifications")]
-    public IActionResult GetNotificationsForUser()
-    {
-        var userId = User.FindFirst("Jellyfin-UserId")?.Value
-                  ?? User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
-        // Without a user id no per-user filtering is possible, so the request is refused.
-        if (string.IsNullOrEmpty(userId)) return Unauthorized();
-
-        return Ok(_db.GetPendingForUser(userId));
-    }
 
     /// <summary>Records that the current user has dismissed an announcement.</summary>
     [HttpPost("Notifications/Dismiss/{id}")]

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Jellyfin.Data;
+using Jellyfin.Database.Implementations.Enums;
 using JellyAnnounce.Data;
 using JellyAnnounce.Models;
 using MediaBrowser.Controller.Library;
@@ -12,13 +14,13 @@ namespace JellyAnnounce.Api
 {
     [ApiController]
     [Route("JellyAnnounce")]
-    public class JellyAnnounceController : ControllerBase
+    public class JellyAnnounceApiController : ControllerBase
     {
         private readonly Database _db;
         private readonly IUserManager _userManager;
-        private readonly ILogger<JellyAnnounceController> _logger;
+        private readonly ILogger<JellyAnnounceApiController> _logger;
 
-        public JellyAnnounceController(Database db, IUserManager userManager, ILogger<JellyAnnounceController> logger)
+        public JellyAnnounceApiController(Database db, IUserManager userManager, ILogger<JellyAnnounceApiController> logger)
         {
             _db = db;
             _userManager = userManager;
@@ -51,7 +53,7 @@ namespace JellyAnnounce.Api
             catch { return "User_" + userId[..Math.Min(8, userId.Length)]; }
         }
 
-        // Returns true if the calling Jellyfin user has IsAdministrator == true in their policy
+        // Returns true if the calling Jellyfin user has the IsAdministrator permission
         private bool IsServerAdmin(string? callerId)
         {
             if (string.IsNullOrEmpty(callerId)) return false;
@@ -59,12 +61,7 @@ namespace JellyAnnounce.Api
             {
                 if (!Guid.TryParse(callerId, out var guid)) return false;
                 var user = _userManager.GetUserById(guid);
-                // Policy and IsAdministrator are read by reflection. A missing property yields
-                // null, so the check returns false and admin endpoints refuse.
-                var policy = user?.GetType().GetProperty("Policy")?.GetValue(user);
-                var val = policy?.GetType().GetProperty("IsAdministrator")?.GetValue(policy);
-                // Only a boxed bool true passes. A null or non-bool value denies access.
-                return val is true;
+                return user?.HasPermission(PermissionKind.IsAdministrator) == true;
             }
             catch { return false; }
         }
@@ -154,7 +151,7 @@ namespace JellyAnnounce.Api
             if (!IsServerAdmin(callerId)) return StatusCode(403, new ErrorResponse { Error = "Server admin access required" });
 
             // Ids use the same "N" form as GetCallerId, so they can be sent back as UserIds.
-            var users = _userManager.Users
+            var users = _userManager.GetUsers()
                 .Select(u => new { userId = u.Id.ToString("N"), username = u.Username })
                 .OrderBy(u => u.username)
                 .ToList();

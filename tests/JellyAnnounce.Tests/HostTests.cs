@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace JellyAnnounce.Tests;
+
+/// <summary>What the plugin does in the host: the index.html patch, its page and its configuration.</summary>
+public sealed class HostTests : IDisposable
+{
+    private const string PluginPath = "/Plugins/fa1b2c3d-e4f5-6789-abcd-ef0123456789";
+
+    private readonly TestHost _host = new();
+
+    public void Dispose() => _host.Dispose();
+
+    private string IndexHtml => File.ReadAllText(Path.Combine(_host.DataDir, "web", "index.html"));
+
+    private static int Count(string text, string part) => text.Split(part).Length - 1;
+
+    [Fact]
+    public void Start_TagsIndexHtmlOnce_AndARestartAddsNone()
+    {
+        Assert.Equal(1, Count(IndexHtml, "<script plugin=\"JellyAnnounce\" src=\"/JellyAnnounce/jellyannounce.js\" defer></script>"));
+        Assert.Equal(1, Count(IndexHtml, "<link plugin=\"JellyAnnounce\" rel=\"stylesheet\" href=\"/JellyAnnounce/jellyannounce.css\">"));
+
+        using var restarted = _host.Start();
+
+        Assert.Equal(2, Count(IndexHtml, "plugin=\"JellyAnnounce\""));
+    }
+
+    [Fact]
+    public async Task Configuration_RoundTripsForTheAdminOnly()
+    {
+        var admin = _host.As("admin");
+
+        var saved = await admin.PostAsJsonAsync(PluginPath + "/Configuration", new { PollIntervalSeconds = 42 });
+        var config = await admin.GetFromJsonAsync<JsonElement>(PluginPath + "/Configuration");
+
+        Assert.True(saved.IsSuccessStatusCode);
+        Assert.Equal(42, config.GetProperty("PollIntervalSeconds").GetInt32());
+        Assert.Equal(HttpStatusCode.Forbidden, (await _host.As("alice").GetAsync(PluginPath + "/Configuration")).StatusCode);
+    }
+}
