@@ -144,6 +144,16 @@ namespace JellyAnnounce.Api
             return Ok(new StatusResponse { Status = "dismissed" });
         }
 
+        [HttpGet("config")]
+        public IActionResult GetConfig()
+        {
+            var callerId = GetCallerId();
+            // Jellyfin's plugin configuration route is for admins only, so the banner script reads
+            // its poll interval here.
+            if (callerId == null) return Unauthorized(new ErrorResponse { Error = "Not authenticated" });
+            return Ok(new { pollIntervalSeconds = Plugin.Instance!.Configuration.PollIntervalSeconds });
+        }
+
         [HttpGet("users")]
         public IActionResult GetUsers()
         {

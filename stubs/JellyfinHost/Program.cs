@@ -68,7 +68,7 @@ var plugin = app.Services.GetRequiredService<Plugin>();
 
 app.UseAuthentication();
 app.UseAuthorization();
-app.UseStaticFiles(new StaticFileOptions
+app.UseFileServer(new FileServerOptions
 {
     FileProvider = new PhysicalFileProvider(paths.WebPath),
     RequestPath  = "/web",

@@ -33,16 +33,31 @@ public sealed class HostTests : IDisposable
         Assert.Equal(2, Count(IndexHtml, "plugin=\"JellyAnnounce\""));
     }
 
+    [Theory]
+    [InlineData("/JellyAnnounce/jellyannounce.js", "application/javascript", "notifications/")]
+    [InlineData("/JellyAnnounce/jellyannounce.css", "text/css", ".jellyannounce-banner")]
+    [InlineData("/web/ConfigurationPage?name=JellyAnnounceConfig", "text/html", "data-role=\"page\"")]
+    public async Task WebFiles_AreServedAnonymously(string url, string contentType, string content)
+    {
+        var response = await _host.As(null).GetAsync(url);
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(contentType, response.Content.Headers.ContentType!.MediaType);
+        Assert.Contains(content, await response.Content.ReadAsStringAsync());
+    }
+
     [Fact]
-    public async Task Configuration_RoundTripsForTheAdminOnly()
+    public async Task PollInterval_SavedByTheAdmin_IsReadByAnyUser()
     {
         var admin = _host.As("admin");
 
         var saved = await admin.PostAsJsonAsync(PluginPath + "/Configuration", new { PollIntervalSeconds = 42 });
         var config = await admin.GetFromJsonAsync<JsonElement>(PluginPath + "/Configuration");
+        var forAlice = await _host.As("alice").GetFromJsonAsync<JsonElement>("/JellyAnnounce/config");
 
         Assert.True(saved.IsSuccessStatusCode);
         Assert.Equal(42, config.GetProperty("PollIntervalSeconds").GetInt32());
+        Assert.Equal(42, forAlice.GetProperty("pollIntervalSeconds").GetInt32());
         Assert.Equal(HttpStatusCode.Forbidden, (await _host.As("alice").GetAsync(PluginPath + "/Configuration")).StatusCode);
     }
 }
