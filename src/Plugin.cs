@@ -34,6 +34,11 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
     public override string Description => "Admin broadcast announcements with per-user dismissal for Jellyfin.";
 
     /// <summary>
+    /// Kept from the constructor for the removal on uninstall.
+    /// </summary>
+    private readonly ILogger<Plugin> _logger;
+
+    /// <summary>
     /// Initializes a new instance of the <see cref="Plugin"/> class.
     /// </summary>
     /// <param name="appPaths">Instance of the <see cref="IApplicationPaths"/> interface.</param>
@@ -45,6 +50,7 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
         // Assigned before the injection call so that any code reaching Plugin.Instance during
         // startup sees this instance.
         Instance = this;
+        _logger  = logger;
 
         // Inject client-side client script into Jellyfin's web index.html.
         // Tries JS Injector first (safe, survives updates); falls back to
@@ -56,6 +62,15 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
             cssSrc: "/JellyAnnounce/jellyannounce.css",
             appPaths: ApplicationPaths,
             logger: logger);
+    }
+
+    /// <inheritdoc />
+    public override void OnUninstalling()
+    {
+        // Drops the JS Injector registration or the tagged index.html lines, so the web client
+        // stops loading the removed plugin's script.
+        ScriptInjector.Remove(Name, Id.ToString(), ApplicationPaths, _logger);
+        base.OnUninstalling();
     }
 
     /// <inheritdoc />

@@ -93,6 +93,12 @@ pluginRoutes.MapPost("/Configuration", async (Guid pluginId, HttpRequest request
     plugin.UpdateConfiguration((MediaBrowser.Model.Plugins.BasePluginConfiguration)config!);
     return Results.NoContent();
 });
+pluginRoutes.MapDelete("", (Guid pluginId) =>
+{
+    if (pluginId != plugin.Id) return Results.NotFound();
+    plugin.OnUninstalling();
+    return Results.NoContent();
+});
 
 app.Run();
 

@@ -33,6 +33,15 @@ public sealed class HostTests : IDisposable
         Assert.Equal(2, Count(IndexHtml, "plugin=\"JellyAnnounce\""));
     }
 
+    [Fact]
+    public async Task Uninstall_DropsTheTagLinesAndLeavesTheRestOfIndexHtml()
+    {
+        var response = await _host.As("admin").DeleteAsync(PluginPath);
+
+        Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+        Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "web", "index.html")), IndexHtml);
+    }
+
     [Theory]
     [InlineData("/JellyAnnounce/jellyannounce.js", "application/javascript", "notifications/")]
     [InlineData("/JellyAnnounce/jellyannounce.css", "text/css", ".jellyannounce-banner")]
