@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using MediaBrowser.Common.Configuration;
 using Microsoft.Extensions.Logging;
 
@@ -200,10 +201,9 @@ public static class ScriptInjector
             if (!File.Exists(indexPath)) return;
 
             var content = File.ReadAllText(indexPath);
-            // Drops every line containing the marker, so each injected tag must stay on its own
-            // line for removal to leave the rest of the page intact.
-            var cleaned = string.Join('\n', content.Split('\n')
-                .Where(l => !l.Contains($"plugin=\"{pluginName}\"")));
+            // Drops each tag carrying the marker with the line break the patch put after it, so
+            // content that shared a line with "</body>" stays.
+            var cleaned = Regex.Replace(content, $"<(?:script|link) plugin=\"{Regex.Escape(pluginName)}\"[^>]*>(?:</script>)?\n?", "");
             File.WriteAllText(indexPath, cleaned);
         }
         catch { /* best-effort */ }

@@ -34,12 +34,22 @@ public sealed class HostTests : IDisposable
     }
 
     [Fact]
-    public async Task Uninstall_DropsTheTagLinesAndLeavesTheRestOfIndexHtml()
+    public async Task Uninstall_DropsTheTagsAndLeavesTheRestOfIndexHtml()
     {
         var response = await _host.As("admin").DeleteAsync(PluginPath);
 
         Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
         Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "web", "index.html")), IndexHtml);
+
+        // A minified page has its content on the line of </body>.
+        const string minified = "<html><body><div id=\"app\">Loading</div></body></html>";
+        File.WriteAllText(Path.Combine(_host.DataDir, "web", "index.html"), minified);
+        using var restarted = _host.Start();
+        Assert.Contains("plugin=\"JellyAnnounce\"", IndexHtml);
+
+        await _host.As("admin").DeleteAsync(PluginPath);
+
+        Assert.Equal(minified, IndexHtml);
     }
 
     [Theory]
