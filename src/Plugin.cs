@@ -67,7 +67,7 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
     /// <inheritdoc />
     public override void OnUninstalling()
     {
-        // Drops the JS Injector registration or the tagged index.html lines, so the web client
+        // Drops the JS Injector registration or the plugin's index.html tags, so the web client
         // stops loading the removed plugin's script.
         ScriptInjector.Remove(Name, Id.ToString(), ApplicationPaths, _logger);
         base.OnUninstalling();
