@@ -34,7 +34,7 @@ namespace JellyAnnounce.Api
                 // The Jellyfin-UserId claim is tried first, then the standard name identifier
                 // claim. With neither present the caller counts as not signed in.
                 var uid = User.FindFirst("Jellyfin-UserId")?.Value
-                          ?? User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+                          ?? User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value;
                 if (uid == null) return null;
                 // A Guid is rewritten in "N" form, 32 hex digits with no hyphens, so it matches
                 // the ids the users listing returns. Any other claim value is passed through
