@@ -56,7 +56,7 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
         // Tries JS Injector first (safe, survives updates); falls back to
         // direct index.html patching.
         ScriptInjector.Inject(
-            pluginName: "JellyAnnounce",
+            pluginName: Name,
             pluginId: Id.ToString(),
             scriptSrc: "/JellyAnnounce/jellyannounce.js",
             cssSrc: "/JellyAnnounce/jellyannounce.css",
