@@ -52,7 +52,7 @@ public class Plugin : BasePlugin<PluginConfiguration>, IHasWebPages
         Instance = this;
         _logger  = logger;
 
-        // Inject client-side client script into Jellyfin's web index.html.
+        // Inject the client-side script into Jellyfin's web index.html.
         // Tries JS Injector first (safe, survives updates); falls back to
         // direct index.html patching.
         ScriptInjector.Inject(
