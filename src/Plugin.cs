@@ -98,8 +98,8 @@ public class PluginServiceRegistrator : MediaBrowser.Controller.Plugins.IPluginS
 {
     /// <inheritdoc />
     public void RegisterServices(
-        Microsoft.Extensions.DependencyInjection.IServiceCollection serviceCollection,
-        MediaBrowser.Controller.IServerApplicationHost applicationHost)
+        IServiceCollection serviceCollection,
+        IServerApplicationHost applicationHost)
     {
         // Singleton database — one SQLite connection per operation via Open()
         serviceCollection.AddSingleton<Database>();
