@@ -160,7 +160,7 @@ public class Database
         using var r = cmd.ExecuteReader();
         while (r.Read())
         {
-            var n = new Notification
+            list.Add(new Notification
             {
                 Id           = r.GetInt32(0),
                 Title        = r.GetString(1),
@@ -170,8 +170,7 @@ public class Database
                 TargetType   = r.GetString(5),
                 IsActive     = r.GetInt32(6) != 0,
                 DismissCount = r.GetInt32(7),
-            };
-            list.Add(n);
+            });
         }
 
         // Targets are loaded after the reader loop, with one extra connection and query per
